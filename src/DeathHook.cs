@@ -50,7 +50,7 @@ internal static class DeathHook
             if (plugin.Settings.DeathEnabled.Value)
                 plugin.Request("Local death", plugin.Settings.DeathIntensity.Value,
                     plugin.Settings.DeathDurationMs.Value,
-                    atMaximumIntensity: true);
+                    acceptedDeath: true);
         }
         catch (Exception exception)
         {
