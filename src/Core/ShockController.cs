@@ -22,8 +22,6 @@ internal sealed class ShockConnection(ShockProvider provider, string baseUrl, st
     internal string BaseUrl { get; } = baseUrl;
     internal string ApiKey { get; } = apiKey;
     internal string DeviceId { get; } = deviceId;
-
-    public override string ToString() => Provider + " (credentials hidden)";
 }
 
 internal enum ShockOutcome
