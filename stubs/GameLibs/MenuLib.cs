@@ -264,7 +264,7 @@ namespace MenuLib.MonoBehaviors
     {
         public enum PresetSide { Left, Right }
 
-        public RectTransform maskRectTransform = null, scrollBarRectTransform;
+        public RectTransform maskRectTransform, scrollBarRectTransform;
         public MenuScrollBox menuScrollBox;
         public REPOScrollView scrollView;
         public MenuPage menuPage;

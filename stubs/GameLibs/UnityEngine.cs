@@ -187,6 +187,7 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<MonoBehaviour> behaviours = [];
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = [];
 
         /// <summary>One frame: Update, then LateUpdate, on every active and enabled behaviour.</summary>
         public static void RunFrame()
@@ -199,7 +200,10 @@ namespace UnityEngine
         /// <summary>Calls a message method by name; like the engine, an exception is printed and the loop goes on.</summary>
         internal static void Call(Object target, string method)
         {
-            try { target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(target, null); }
+            var key = (target.GetType(), method);
+            if (!Messages.TryGetValue(key, out var message))
+                Messages[key] = message = key.Item1.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            try { message?.Invoke(target, null); }
             catch (TargetInvocationException ex) { Console.Error.WriteLine($"{target.GetType().Name}.{method}: {ex.InnerException}"); }
         }
     }
