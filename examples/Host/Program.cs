@@ -65,14 +65,14 @@ void Act(string line)
             break;
         case "menu": ShowMenu(rest); break;
         case "show": Show(Top().transform); break;
-        case "click": Find<REPOButton>(rest).onClick(); break;
+        case "click": Find<REPOButton>(Nth(rest)).onClick(); break;
         case "set":
             int equals = rest.IndexOf(" = ", StringComparison.Ordinal);
             var (value, index) = Nth(rest[(equals + 3)..]);
-            Set(Find<REPOElement>(rest[..equals] + " " + index, control => control is not (REPOLabel or REPOButton)), value);
+            Set(Find<REPOElement>((rest[..equals], index), control => control is not (REPOLabel or REPOButton)), value);
             break;
         case "copy": GUIUtility.systemCopyBuffer = rest; break;
-        case "focus": Find<REPOInputField>(rest).inputStringSystem.isFocused = true; break;
+        case "focus": Find<REPOInputField>(Nth(rest)).inputStringSystem.isFocused = true; break;
         case "keys": Keys(rest); break;
         case "escape": Escape(); break;
         default: throw new ArgumentException("unknown action; see README.md");
@@ -132,16 +132,17 @@ void ShowMenu(string kind)
 GameObject Top() => MenuAPI.OpenPages.LastOrDefault(page => page) is { } page ? page
     : menu ? menu! : throw new InvalidOperationException("no menu is open: menu main|lobby|escape");
 
-// "TEXT [N]": the Nth visible element of the open page whose label is TEXT.
-T Find<T>(string text, Func<T, bool>? filter = null) where T : REPOElement
+// The Nth visible element of the open page whose label is the given text.
+T Find<T>((string Label, int Index) target, Func<T, bool>? filter = null) where T : REPOElement
 {
-    var (label, index) = Nth(text);
+    var (label, index) = target;
     return Top().transform.GetComponentsInChildren<T>()
         .Where(element => element.labelTMP.text == label && (filter?.Invoke(element) ?? true))
         .ElementAtOrDefault(index - 1) ?? throw new InvalidOperationException($"no '{label}' #{index} on this page");
 }
 
-(string Text, int Index) Nth(string text)
+// "TEXT [N]": the text and N, 1 when it is not given.
+(string Label, int Index) Nth(string text)
 {
     int space = text.LastIndexOf(' ');
     return space > 0 && int.TryParse(text[(space + 1)..], out int index) ? (text[..space], index) : (text, 1);
@@ -203,6 +204,6 @@ void Escape()
     {
         if (page.onEscapePressed?.Invoke() ?? true) page.ClosePage(false);
     }
-    else if (MenuAPI.OpenPages.Contains(top)) Find<REPOButton>("No").onClick();
+    else if (MenuAPI.OpenPages.Contains(top)) Find<REPOButton>(("No", 1)).onClick();
     else Object.Destroy(menu);
 }
