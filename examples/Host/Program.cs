@@ -191,9 +191,9 @@ void Keys(string keys)
         "ctrl+v" => keyboard.vKey,
         _ => throw new ArgumentException("keys ctrl+c|ctrl+x|ctrl+v")
     };
-    keyboard.ctrlKey.isPressed = key.isPressed = key.wasPressedThisFrame = true;
+    keyboard.ctrlKey.isPressed = key.wasPressedThisFrame = true;
     Engine.RunFrame();
-    keyboard.ctrlKey.isPressed = key.isPressed = key.wasPressedThisFrame = false;
+    keyboard.ctrlKey.isPressed = key.wasPressedThisFrame = false;
 }
 
 // A popup page decides itself whether Escape closes it; a Yes/No popup answers No; a menu is left.

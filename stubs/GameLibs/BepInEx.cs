@@ -14,24 +14,23 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
+        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
+        public string GUID { get; }
+        public string Name { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : Attribute
+    public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; } = DependencyGUID;
-        public string MinimumDependencyVersion { get; } = MinimumDependencyVersion;
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInIncompatibility(string IncompatibilityGUID) : Attribute
+    public sealed class BepInIncompatibility : Attribute
     {
-        public string IncompatibilityGUID { get; } = IncompatibilityGUID;
+        public BepInIncompatibility(string IncompatibilityGUID) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -70,7 +69,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section, Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
@@ -151,7 +149,6 @@ namespace BepInEx.Configuration
         {
             ConfigFilePath = configPath;
             if (System.IO.File.Exists(configPath)) Read();
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

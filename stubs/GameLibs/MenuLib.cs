@@ -111,8 +111,8 @@ namespace MenuLib
         {
             var slider = Create<REPOSlider>(text, parent, localPosition);
             (slider.min, slider.max, slider.value, slider.changed) = (min, max, value, changed);
-            Child(slider.transform, "Decrease").gameObject.AddComponent<Button>().onClick.AddListener(() => slider.SetValue(slider.value - 1f, true));
-            Child(slider.transform, "Increase").gameObject.AddComponent<Button>().onClick.AddListener(() => slider.SetValue(slider.value + 1f, true));
+            Child(slider.transform, "Decrease").gameObject.AddComponent<Button>();
+            Child(slider.transform, "Increase").gameObject.AddComponent<Button>();
             return slider;
         }
 
@@ -142,12 +142,9 @@ namespace MenuLib
 
     public static class Structs
     {
-        public readonly struct Padding(float left, float top, float right, float bottom)
+        public readonly struct Padding
         {
-            public float left { get; } = left;
-            public float top { get; } = top;
-            public float right { get; } = right;
-            public float bottom { get; } = bottom;
+            public Padding(float left, float top, float right, float bottom) { }
         }
     }
 }
@@ -262,7 +259,7 @@ namespace MenuLib.MonoBehaviors
 
     public sealed class REPOPopupPage : MonoBehaviour
     {
-        public enum PresetSide { Left, Right }
+        public enum PresetSide { Left }
 
         public RectTransform maskRectTransform, scrollBarRectTransform;
         public MenuScrollBox menuScrollBox;

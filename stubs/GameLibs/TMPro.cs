@@ -4,9 +4,9 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextWrappingModes { NoWrap, Normal }
+    public enum TextWrappingModes { Normal }
 
-    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextOverflowModes { Overflow }
 
     public class TMP_Text : MonoBehaviour
     {

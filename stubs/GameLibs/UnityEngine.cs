@@ -76,7 +76,7 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public string tag { get; set; } = "Untagged";
+        public string tag { get; } = "Untagged";
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
@@ -222,9 +222,9 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     }
 
-    public struct Color(float r, float g, float b)
+    public struct Color
     {
-        public float r = r, g = g, b = b, a = 1f;
+        public Color(float r, float g, float b) { }
         public static Color white => new(1f, 1f, 1f);
     }
 
@@ -256,23 +256,14 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public readonly struct Scene(string name)
-    {
-        public string name { get; } = name;
-    }
+    public readonly struct Scene { }
 
     public static class SceneManager
     {
-        private static Scene _active;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        /// <summary>Makes the named scene active and raises activeSceneChanged.</summary>
-        public static void LoadScene(string sceneName)
-        {
-            var previous = _active;
-            _active = new Scene(sceneName);
-            activeSceneChanged?.Invoke(previous, _active);
-        }
+        /// <summary>Raises activeSceneChanged; a scene holds nothing that the plugin reads.</summary>
+        public static void LoadScene(string sceneName) => activeSceneChanged?.Invoke(default, default);
     }
 }
 
@@ -287,7 +278,6 @@ namespace UnityEngine.UI
             private readonly List<Action> _listeners = [];
             public void AddListener(Action call) => _listeners.Add(call);
             public void RemoveAllListeners() => _listeners.Clear();
-            public void Invoke() { foreach (var listener in _listeners.ToArray()) listener(); }
         }
     }
 }
