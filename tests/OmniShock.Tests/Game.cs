@@ -27,6 +27,7 @@ internal sealed class Game : IDisposable
     internal const string Https = "[PiShock]\nApiUrl = https://localhost\n[OpenShock]\nApiUrl = https://localhost\n";
     private readonly StringWriter _log = new();
     private readonly TextWriter _console = Console.Out;
+    private readonly string _home = Environment.CurrentDirectory, _folder = Directory.CreateTempSubdirectory("omnishock").FullName;
     private readonly HttpListener _server;
     private readonly GameObject _loader;
     internal readonly List<string> Requests = [];
@@ -36,7 +37,7 @@ internal sealed class Game : IDisposable
 
     internal Game(string config = "")
     {
-        Environment.CurrentDirectory = Directory.CreateTempSubdirectory("omnishock").FullName;
+        Environment.CurrentDirectory = _folder;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Environment.CurrentDirectory);
         (_server, string url) = Serve(Requests);
         Directory.CreateDirectory("BepInEx/config");
@@ -132,5 +133,7 @@ internal sealed class Game : IDisposable
         Object.Destroy(_loader);
         _server.Close();
         Console.SetOut(_console);
+        Environment.CurrentDirectory = _home;
+        Directory.Delete(_folder, true);
     }
 }

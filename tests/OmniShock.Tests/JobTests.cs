@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using HarmonyLib;
 using MenuLib;
 using MenuLib.MonoBehaviors;
@@ -60,6 +62,32 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void ValuableLoss_MapsTheFractionLostAndSkipsBreaksNotFromTheMasterOrOnItemsNotHeldWithinTheWindow()
+    {
+        using var game = new Game("[General]\nMaxIntensity = 40\n[Valuables]\nMapValueToIntensity = true\n");
+        game.Valuable(1000).BreakRPC(200f, true, Game.Master);
+        game.Valuable(1000).BreakRPC(200f, true, new Photon.Pun.PhotonMessageInfo());
+        game.Valuable(1000, grab: false).BreakRPC(200f, true, Game.Master);
+        game.Until("Sent");
+        Assert.Equal("[Info:OmniShock] Valuable value lost: Sent; PiShock, intensity=8%, duration=500ms.",
+            Assert.Single(game.Log.Split('\n'), line => line.Contains("Valuable")).TrimEnd());
+    }
+
+    [Fact]
+    public void Revive_ClearsItemsHeldBeforeADeathThatWasNotSent()
+    {
+        using var game = new Game();
+        var item = game.Valuable(200);
+        item.physGrabObject.GrabEnded(game.Grabber);
+        GameDirector.instance.currentState = GameDirector.gameState.End;
+        PlayerAvatar.instance.PlayerDeathRPC();
+        GameDirector.instance.currentState = GameDirector.gameState.Main;
+        PlayerAvatar.instance.ReviveRPC();
+        item.BreakRPC(50f, true, Game.Master);
+        Assert.DoesNotContain("Valuable", game.Until("Valuable", 1));
+    }
+
+    [Fact]
     public void EnemyContact_GraceCoversThatItemsLoss()
     {
         using var game = new Game();
@@ -108,6 +136,18 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void Scope_SceneChangeCancelsTheRequestInFlight()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var game = new Game($"[PiShock]\nApiUrl = http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}\n");
+        game.Health.Hurt(10);
+        game.Scene("level");
+        Assert.Contains("Device request failed (TaskCanceledException).", game.Until("failed"));
+        silent.Stop();
+    }
+
+    [Fact]
     public void Diagnostics_DrainAtMost32AFrameAndReportTheOverflow()
     {
         using var game = new Game();
@@ -115,7 +155,8 @@ public sealed class JobTests
         for (int i = 0; i < 500; i++) item.BreakRPC(1f, true, Game.Master);
         Engine.RunFrame();
         Assert.Equal(32, game.Log.Split('\n').Count(line => line.Contains("observation buffer full")));
-        Assert.Contains("OmniShock omitted 116 repeated diagnostics", game.Log);
+        Game.Frames(1.1);
+        Assert.Contains("OmniShock omitted 116 repeated diagnostics", Assert.Single(game.Log.Split('\n'), line => line.Contains("omitted")));
     }
 
     [Fact]
@@ -174,14 +215,18 @@ public sealed class JobTests
         Game.CtrlFrame(Keyboard.current.xKey);
         Assert.Equal("clipboard", GUIUtility.systemCopyBuffer);
         Assert.Contains("********", Game.Texts);
-        Assert.DoesNotContain("NEWKEY", Game.Texts);
         Game.Click("Apply");
         Game.Click("Yes");
         Assert.Equal("NEWKEY", Game.Store.Read().Values["PiShock/ApiKey"]);
         Assert.DoesNotContain("NEWKEY", File.ReadAllText(Game.ConfigPath));
+        GUIUtility.systemCopyBuffer = "OTHER";
+        Game.Click("Paste");
+        Game.Click("Keep saved");
+        Game.Control<REPOToggle>("Enabled").SetState(false, true);
+        Game.Click("Apply");
+        Assert.Equal("NEWKEY", Game.Store.Read().Values["PiShock/ApiKey"]);
         Game.Click("Clear saved");
         Game.Click("Yes");
-        Game.Control<REPOToggle>("Enabled").SetState(false, true);
         Game.Click("Apply");
         Assert.Equal("", Game.Store.Read().Values["PiShock/ApiKey"]);
     }

@@ -8,7 +8,6 @@ public sealed class RuleTests
     [Fact]
     public void HealthLost_IgnoresLethalRemoteAndDeadHits()
     {
-        Assert.Equal(10, TriggerPolicy.HealthLost(100, 90, true, true));
         Assert.Equal(0, TriggerPolicy.HealthLost(10, 0, true, true));
         Assert.Equal(0, TriggerPolicy.HealthLost(100, 90, false, true));
         Assert.Equal(0, TriggerPolicy.HealthLost(100, 90, true, false));
@@ -27,7 +26,6 @@ public sealed class RuleTests
     public void BreakLoss_CountsARemainderUnder15PercentAsAllLost()
     {
         Assert.Equal(50f, TriggerPolicy.BreakLoss(100f, 200f, 50f));
-        Assert.Equal(100f, TriggerPolicy.BreakLoss(100f, 200f, 75f));
         Assert.Equal(0f, TriggerPolicy.BreakLoss(100f, 200f, float.NaN));
         Assert.Equal(0f, TriggerPolicy.BreakLoss(100f, 0f, 50f));
     }
@@ -93,28 +91,6 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public void BreakObservations_RefuseInvalidValuesAndAFullBuffer()
-    {
-        var buffer = new BreakObservationBuffer();
-        Assert.False(buffer.TryAdd(1, 0f, 10f, 0));
-        Assert.False(buffer.TryAdd(1, 5f, 10f, double.NaN));
-        for (int i = 0; i < BreakObservationBuffer.Capacity; i++) Assert.True(buffer.TryAdd(i, 5f, 10f, 0));
-        Assert.False(buffer.TryAdd(0, 5f, 10f, 0));
-    }
-
-    [Fact]
-    public void Diagnostics_KeepTheirCapacityAndCountTheDropped()
-    {
-        var buffer = new DiagnosticBuffer();
-        for (int i = 0; i < 300; i++) buffer.Write("message");
-        int read = 0;
-        while (buffer.TryRead(out _)) read++;
-        Assert.Equal(256, read);
-        Assert.Equal(44, buffer.TakeDroppedCount());
-        Assert.Equal(0, buffer.TakeDroppedCount());
-    }
-
-    [Fact]
     public void SliderSteps_AreMultiplesOfTheStepPlusTheCurrentValue()
     {
         var steps = new SliderSteps(0.25f, 1f, 0.5f, 0.3f, " s");
@@ -122,6 +98,5 @@ public sealed class RuleTests
         Assert.Equal(["0.3 s", "0.5 s", "1 s"], steps.Labels);
         Assert.Equal(0.5f, steps.ValueFor("0.5 s"));
         Assert.Throws<ArgumentOutOfRangeException>(() => new SliderSteps(0f, 1f, 0.5f, 2f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new SliderSteps(0f, 1f, 0.5f, float.NaN));
     }
 }

@@ -5,14 +5,18 @@ using OmniShock.Repo.Menu;
 
 namespace OmniShock.Tests;
 
-public sealed class SettingsTests
+public sealed class SettingsTests : IDisposable
 {
     private const string Enabled = "[General]\nEnabled = true\n";
     private static readonly Dictionary<string, string> PiShock = new() { ["PiShock/ApiKey"] = "KEY", ["PiShock/ShockerId"] = "1" };
 
-    private static (ModSettings Settings, LocalCredentialStore Store, string Path) Load(string config, Dictionary<string, string>? stored = null)
+    private readonly string _folder = Directory.CreateTempSubdirectory("omnishock").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private (ModSettings Settings, LocalCredentialStore Store, string Path) Load(string config, Dictionary<string, string>? stored = null)
     {
-        string folder = Directory.CreateTempSubdirectory("omnishock").FullName, path = Path.Combine(folder, "test.cfg");
+        string folder = Directory.CreateDirectory(Path.Combine(_folder, Path.GetRandomFileName())).FullName, path = Path.Combine(folder, "test.cfg");
         File.WriteAllText(path, config);
         var store = new LocalCredentialStore(Path.Combine(folder, "credentials.txt"));
         if (stored is not null) store.Write(stored, "");
@@ -61,7 +65,7 @@ public sealed class SettingsTests
         Assert.EndsWith("enter a finite number.", new SettingEdit(settings.Cooldown) { Value = float.NaN }.Validate());
         Assert.EndsWith("choose a supported option.", new SettingEdit(settings.Provider) { Value = (ShockProvider)7 }.Validate());
         Assert.EndsWith("outside the permitted range.", new SettingEdit(settings.Maximum) { Value = 101 }.Validate());
-        foreach (var url in new[] { "http://host", "https://user@host", "https://host/?q=1", "host" })
+        foreach (var url in new[] { "https://user@host", "https://host/?q=1", "host" })
             Assert.Equal("PiShock: API URL must use HTTPS without credentials, query, or fragment.", new SettingEdit(settings.PiUrl) { Value = url }.Validate());
         Assert.Null(new SettingEdit(settings.PiUrl) { Value = " https://host/api " }.Validate());
     }

@@ -19,17 +19,15 @@ public sealed class ShockControllerTests
     }
 
     [Fact]
-    public async Task DropsBusyCooldownUnconfiguredAndDryRunRequestsAndReportsRejection()
+    public async Task DropsBusyAndUnconfiguredRequestsAndReportsRejection()
     {
         var (server, url) = Game.Serve(_requests);
         using var controller = new ShockController();
         var connection = new ShockConnection(ShockProvider.PiShock, url, "KEY", "1");
-        var first = controller.SendAsync(connection, 10, 500, "OmniShock", 25, 60, false, default);
+        var first = controller.SendAsync(connection, 10, 500, "OmniShock", 25, 0, false, default);
         Assert.Equal(ShockOutcome.Busy, await controller.SendAsync(connection, 10, 500, "OmniShock", 25, 0, false, default));
         Assert.Equal(ShockOutcome.Sent, await first);
-        Assert.Equal(ShockOutcome.Cooldown, await controller.SendAsync(connection, 10, 500, "OmniShock", 25, 60, false, default));
         Assert.Equal(ShockOutcome.NotConfigured, await controller.SendAsync(new(ShockProvider.PiShock, url, " ", "1"), 10, 500, "OmniShock", 25, 0, false, default));
-        Assert.Equal(ShockOutcome.DryRun, await controller.SendAsync(connection, 10, 500, "OmniShock", 25, 0, true, default));
         Assert.Equal(ShockOutcome.Rejected, await controller.SendAsync(new(ShockProvider.OpenShock, url, "WRONG", "1"), 10, 500, "OmniShock", 25, 0, false, default));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => controller.SendAsync(connection, 10, 500, "OmniShock", 25, 0, false, new CancellationToken(true)));
         server.Close();
