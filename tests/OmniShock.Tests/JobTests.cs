@@ -138,13 +138,12 @@ public sealed class JobTests
     [Fact]
     public void Scope_SceneChangeCancelsTheRequestInFlight()
     {
-        var silent = new TcpListener(IPAddress.Loopback, 0);
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         using var game = new Game($"[PiShock]\nApiUrl = http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}\n");
         game.Health.Hurt(10);
         game.Scene("level");
         Assert.Contains("Device request failed (TaskCanceledException).", game.Until("failed"));
-        silent.Stop();
     }
 
     [Fact]
