@@ -188,8 +188,8 @@ internal sealed class OmniShockMenuPage : MonoBehaviour
             if (edit.Value is float floatValue)
             {
                 AcceptableValueRange<float> range = (AcceptableValueRange<float>)edit.Entry.Description.AcceptableValues;
-                // Float settings step by 0.5, so the current value must lie on that grid to be
-                // found by CreateSteppedSlider.
+                // Float settings step by 0.5; SliderSteps also keeps the current value, so a value
+                // off that grid is still found by CreateSteppedSlider.
                 SliderSteps values = new(range.MinValue, range.MaxValue, 0.5f, floatValue, string.Empty);
                 return PadControl(CreateSteppedSlider(label, values, floatValue, value => edit.Value = value, parent).rectTransform);
             }
@@ -225,7 +225,7 @@ internal sealed class OmniShockMenuPage : MonoBehaviour
     private static REPOSlider CreateSteppedSlider(string label, SliderSteps steps, float current, Action<float> changed, Transform parent)
     {
         // IndexOf returns -1 when current is not one of the step values, and indexing Labels with
-        // it throws, so current values must lie on the step grid.
+        // it throws; SliderSteps always adds current to its values, so it is found.
         string selected = steps.Labels[Array.IndexOf(steps.Values, current)];
         REPOSlider slider = MenuAPI.CreateREPOSlider(label, string.Empty,
             option => changed(steps.ValueFor(option)), parent, steps.Labels, selected, default, string.Empty, string.Empty,
