@@ -62,7 +62,7 @@ internal sealed class ValuablePolicy
         if (heldLocally) Touch(id, now);
         if (!_items.TryGetValue(id, out var state) || (!heldLocally && now - state.LastHeld > thrownGrace)) return;
         var windows = state.OffensiveWindows;
-        double start = now - 0.15;
+        double start = now - BreakObservationBuffer.CollisionWindowSeconds;
         double end = now + Math.Max(0, hitGrace);
         // A window that overlaps the last one extends it instead of being added, and at most 8
         // windows are kept, the oldest dropped first.
@@ -91,7 +91,7 @@ internal sealed class ValuablePolicy
         {
             // A window is kept for 0.65 s after its end, so an observation that is still queued
             // can still match it.
-            pair.Value.OffensiveWindows.RemoveAll(grace => grace.End < now - 0.65);
+            pair.Value.OffensiveWindows.RemoveAll(grace => grace.End < now - BreakObservationBuffer.MaximumAgeSeconds);
             if (now - pair.Value.LastHeld > window && pair.Value.OffensiveWindows.Count == 0) stale.Add(pair.Key);
         }
         foreach (int id in stale) _items.Remove(id);

@@ -149,7 +149,7 @@ public sealed class Plugin : BaseUnityPlugin
         {
         // At most 32 diagnostics are logged per frame. This runs before the readiness check so
         // messages written during teardown still drain.
-        for (int written = 0; written < 32 && _messages.TryRead(out string? message); written++)
+        for (int written = 0; written < DiagnosticBuffer.PerFrameBudget && _messages.TryRead(out string? message); written++)
             Logger.LogInfo(message);
         if (!_ready || _destroyed || Instance != this) return;
         ApplyConfigurationChanges();
@@ -164,7 +164,7 @@ public sealed class Plugin : BaseUnityPlugin
         // At most 128 observations are dispatched per frame. Each one is checked again for
         // staleness, eligibility and enemy-contact grace, because conditions may have changed
         // since it was queued.
-        for (int dispatched = 0; dispatched < 128 && _pendingBreaks.TryTakeReady(now, out var observation); dispatched++)
+        for (int dispatched = 0; dispatched < BreakObservationBuffer.Capacity && _pendingBreaks.TryTakeReady(now, out var observation); dispatched++)
         {
             // The revision is captured before any of these checks. Request then drops the send if
             // a configuration change it applies resets the scope in the meantime.
