@@ -101,7 +101,7 @@ internal sealed class MaskedKeyInput : MonoBehaviour
     {
         if (_visible && _edit is not null)
         {
-            _visible.text = _edit.HasReplacement ? "********" : "Type or paste replacement";
+            _visible.text = _edit.HasReplacement ? SecretEdit.Mask : "Type or paste replacement";
             _visible.color = _input && _input.isFocused ? new Color(1f, .65f, .2f) : Color.white;
         }
     }
