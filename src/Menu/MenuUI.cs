@@ -30,11 +30,11 @@ internal sealed class MaskedKeyInput : MonoBehaviour
         _visible = _input.inputTMP;
         _visible.richText = false;
         _inactiveEditor = Instantiate(_visible, _visible.transform.parent);
-        _inactiveEditor!.gameObject.name = "OmniShock credential editor - never rendered";
+        _inactiveEditor.gameObject.name = "OmniShock credential editor - never rendered";
         _inactiveEditor.gameObject.SetActive(false);
         _inactiveEditor.richText = false;
         _inactiveEditor.text = string.Empty;
-        _input.inputTMP = _inactiveEditor!;
+        _input.inputTMP = _inactiveEditor;
         _input.placeholder = string.Empty;
         _input.SetValue(string.Empty, false);
         _input.onValueChanged = OnEdited;
@@ -126,7 +126,7 @@ internal static class MenuInputPrivacyPatch
     {
         try
         {
-            if (!__instance!.GetComponentInParent<OmniShockMenuPage>()) return true;
+            if (!__instance.GetComponentInParent<OmniShockMenuPage>()) return true;
             var keyboard = Keyboard.current;
             if (keyboard == null || Mouse.current == null) return false;
             if (__instance.currentValue == null) __instance.SetValue(string.Empty, false);
@@ -153,7 +153,7 @@ internal static class MenuInputFocusPatch
         {
             // Forces focus onto fields in this page without the game's focus handling, but not
             // while the chat UI exists.
-            if (value && !ChatUI.instance && __instance!.GetComponentInParent<OmniShockMenuPage>())
+            if (value && !ChatUI.instance && __instance.GetComponentInParent<OmniShockMenuPage>())
             {
                 ____isFocused = true;
                 REPOInputStringSystem.hasAnyFocus = true;
@@ -201,7 +201,7 @@ internal static class OmniShockMenu
     {
         var lobby = parent.GetComponentInParent<MenuPageLobby>();
         if (!lobby || !lobby.leaveButton) return;
-        Vector3 leave = parent.InverseTransformPoint(lobby.leaveButton!.transform.position);
+        Vector3 leave = parent.InverseTransformPoint(lobby.leaveButton.transform.position);
         AddButton(parent, new Vector2(leave.x + 280f, leave.y));
     }
 
@@ -215,9 +215,9 @@ internal static class OmniShockMenu
         try
         {
             if (!parent || parent.GetComponentInChildren<OmniShockMenuButton>(true)) return;
-            var created = MenuAPI.CreateREPOButton("OmniShock", Open, parent, position)!;
-            created!.gameObject.AddComponent<OmniShockMenuButton>();
-            created.labelTMP!.fontSize = 24f;
+            var created = MenuAPI.CreateREPOButton("OmniShock", Open, parent, position);
+            created.gameObject.AddComponent<OmniShockMenuButton>();
+            created.labelTMP.fontSize = 24f;
             created.overrideButtonSize = new Vector2(100f, 26f);
         }
         catch (Exception ex) { Plugin.ReportHookFailure("Menu entry", ex); }
@@ -233,7 +233,7 @@ internal static class OmniShockMenu
             // is refused.
             if (plugin is null || _page) return;
             page = MenuAPI.CreateREPOPopupPage("OMNISHOCK", REPOPopupPage.PresetSide.Left, false, true, 6f);
-            _page = page!.gameObject.AddComponent<OmniShockMenuPage>();
+            _page = page.gameObject.AddComponent<OmniShockMenuPage>();
             _page.Initialize(plugin, page);
             page.OpenPage(false);
         }
